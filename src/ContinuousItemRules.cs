@@ -217,7 +217,7 @@ namespace NoLimits
                         continue;
                     // Only "blt" branches that compare against a local known to hold an AlienHead
                     // or HalfAttackSpeedHalfCooldowns count are treated as per-stack loops.
-                    if (AffineItemRules.LocalIndex(code[i - 1], false) is not int loaded || loaded < 0
+                    if (!(AffineItemRules.LocalIndex(code[i - 1], false) is var loaded) || loaded < 0
                         || !localItem.TryGetValue(loaded, out string skillItem) || skillItem is not ("AlienHead" or "HalfAttackSpeedHalfCooldowns"))
                         continue;
 

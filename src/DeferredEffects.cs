@@ -60,7 +60,7 @@ namespace NoLimits
     Stage = Run.instance ? Run.instance.stageClearCount : 0 });
    Pending += count;
   }
-  internal static void ScheduleWorld(Effect action, int count, object[] args)
+  internal static void ScheduleWorld(Effect action, int count, params object[] args)
   {
    if (count <= 0 || !Run.instance) return;
    Jobs.Enqueue(new Job { Action = action, Remaining = count, Args = args, Locals = new object[0],
@@ -123,9 +123,9 @@ namespace NoLimits
    Type[] t = new Type[max + 1];
    // Index gaps become object so the array lines up with local indices.
    for (int i = 0; i < t.Length; i++) t[i] = map.TryGetValue(i, out Type v) ? v : typeof(object);
-   // Every slot must be a reference type so the boxed locals array can be unboxed and written back
-   // uniformly.
-   if (t.Any(x => x.IsValueType)) throw new InvalidOperationException("Unboxable proc local in " + method.Name);
+   // Every slot must be boxable so the locals array can be unboxed and written back uniformly;
+   // by-reference and pointer locals cannot be boxed.
+   if (t.Any(x => x.IsByRef || x.IsPointer)) throw new InvalidOperationException("Unboxable proc local in " + method.Name);
    return t;
   }
   internal static Type[] ArgumentTypes(MethodBase method)

@@ -5,7 +5,6 @@ using System.Reflection;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 /// <summary>
 /// Overflow rules for loot. A winning Shrine of Chance purchase repeats its doll drop once per

@@ -1,6 +1,4 @@
 using HarmonyLib;
-using MonoMod.Cil;
-using MonoMod.RuntimeDetour;
 using R2API;
 using RoR2;
 using System;
@@ -15,7 +13,6 @@ namespace NoLimits
 {
     internal static class NativeProcOverflow
     {
-        private static readonly List<ILHook> LateHooks = new List<ILHook>();
         private static ModdedProcType lineage;
 
         internal sealed class Frame
@@ -51,28 +48,15 @@ namespace NoLimits
             {
                 MethodBase method = AccessTools.Method(typeof(GlobalEventManager), name);
                 harmony.Patch(method,
-                    new HarmonyMethod(AccessTools.Method(typeof(Events), "Prefix")), null, null,
+                    new HarmonyMethod(AccessTools.Method(typeof(Events), "Prefix")), null,
+                    new HarmonyMethod(AccessTools.Method(typeof(Events), "Transpiler"), Priority.Last),
                     new HarmonyMethod(AccessTools.Method(typeof(Events), "Finalizer")));
-                LateHooks.Add(new ILHook(method, il => LatePass(il, method), new ILHookConfig { ID = "local.ixteria.nolimits.overflow", Priority = int.MinValue }));
             }
             Ready = true;
         }
 
-        private static void LatePass(ILContext il, MethodBase method)
-        {
-            Type manipulatorType = typeof(Harmony).Assembly.GetType("HarmonyLib.Internal.Patching.ILManipulator", true);
-            object manipulator = Activator.CreateInstance(manipulatorType,
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { il.Body, false }, null);
-            AccessTools.Method(manipulatorType, "AddTranspiler").Invoke(manipulator,
-                new object[] { AccessTools.Method(typeof(Events), "Transpiler") });
-            MethodInfo write = AccessTools.Method(manipulatorType, "WriteTo", new[] { typeof(Mono.Cecil.Cil.MethodBody), typeof(MethodBase) });
-            write.Invoke(manipulator, new object[] { il.Body, method });
-        }
-
         internal static void Uninstall()
         {
-            foreach (ILHook hook in LateHooks) hook.Dispose();
-            LateHooks.Clear();
             Ready = false;
             DeferredEffects.Clear();
         }
@@ -97,7 +81,7 @@ namespace NoLimits
             return (1f - 1f / (float)Math.Pow(2.0, 0.33)) * 100f * count;
         }
 
-        internal static int ActivationCount(bool nativeResult, float percent, CharacterMaster master)
+        internal static int ActivationCount(bool nativeResult, float percent, CharacterMaster master = null)
         {
             if (!DifficultyManager.Server || !Rules.Enabled(Module.Items) || (current != null && current.Secondary) || percent <= 100f || float.IsNaN(percent))
                 return nativeResult ? 1 : 0;

@@ -7,9 +7,6 @@ using R2API.Networking;
 using R2API.Networking.Interfaces;
 using R2API.Utils;
 using RoR2;
-using RoR2.ContentManagement;
-using RoR2.Navigation;
-using RoR2.Stats;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -148,7 +145,7 @@ static void Begin(Run run){if(!DifficultyManager.Active)return;RandomSource.Rese
 /// Clears per-run state and cached host settings for every run, whatever the difficulty.
 /// </summary>
 static void End(Run run){TeleporterBossManager.Clear();MonsterDirectorManager.Clear();DeferredEffects.Clear();SettingsSnapshot.Reset();}
-void OnDestroy(){Run.onRunStartGlobal-=Begin;Run.onRunDestroyGlobal-=End;RoR2Application.onLoadFinished-=Loaded;MonsterDirectorManager.Uninstall();ChestSpawnManager.Uninstall();ContinuousItemRules.Uninstall();ExecutionOverflowRules.Uninstall();NativeProcOverflow.Uninstall();harmony?.UnpatchSelf();ContentPool.Dispose();}
+void OnDestroy(){Run.onRunStartGlobal-=Begin;Run.onRunDestroyGlobal-=End;RoR2Application.onLoadFinished-=Loaded;MonsterDirectorManager.Uninstall();ChestSpawnManager.Uninstall();ContinuousItemRules.Uninstall();ExecutionOverflowRules.Uninstall();NativeProcOverflow.Uninstall();harmony?.UnpatchAll(Guid);ContentPool.Dispose();}
 }
 
 internal static class DifficultyManager {

@@ -3,7 +3,6 @@ using MonoMod.Cil;
 using Mono.Cecil;
 using RoR2;
 using RoR2.Items;
-using EntityStates;
 using UnityEngine;
 
 namespace NoLimits

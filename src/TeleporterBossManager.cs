@@ -1,8 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
-using HG;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
