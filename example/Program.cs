@@ -10,6 +10,8 @@ using UnityEngine;
 
 string difficultyName = args.Length > 0 ? args[0] : "Lite";
 Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "config");
+// The item quality plugin, a soft dependency, loads first when asked for.
+if (Array.IndexOf(args, "--quality") >= 0) Chainloader.LoadPlugin(typeof(ItemQualities.ItemQualitiesPlugin));
 Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "NoLimits.dll"));
 RoR2Application.FinishLoading();
 Engine.Step(100);

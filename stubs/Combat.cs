@@ -59,7 +59,7 @@ namespace RoR2
 
     public class Inventory : MonoBehaviour
     {
-        private readonly int[] itemStacks = new int[ItemCatalog.itemCount];
+        private int[] itemStacks = new int[ItemCatalog.itemCount];
         public event Action onInventoryChanged;
 
         public int GetItemCountEffective(ItemDef itemDef) => itemDef ? GetItemCountEffective(itemDef.itemIndex) : 0;
@@ -68,6 +68,7 @@ namespace RoR2
         public void GiveItem(ItemDef itemDef, int count = 1)
         {
             int index = (int)itemDef.itemIndex;
+            if (index >= itemStacks.Length) Array.Resize(ref itemStacks, ItemCatalog.itemCount);
             itemStacks[index] = (int)Math.Min(int.MaxValue, Math.Max(0L, (long)itemStacks[index] + count));
             onInventoryChanged?.Invoke();
         }
@@ -133,6 +134,7 @@ namespace RoR2
             body.teamComponent.teamIndex = teamIndex;
             if (TeamManager.instance) body.level = teamIndex == TeamIndex.Player ? TeamManager.instance.GetTeamLevel(teamIndex) : Run.instance ? Run.instance.ambientLevelFloor : 1;
             body.OnInventoryChanged();
+            body.RecalculateStats();
             body.healthComponent.health = body.maxHealth;
             return body;
         }
@@ -169,7 +171,7 @@ namespace RoR2
         public CharacterMaster master;
         private readonly Dictionary<BuffDef, int> buffs = new Dictionary<BuffDef, int>();
         private readonly List<(BuffDef buff, float expires)> timedBuffs = new List<(BuffDef, float)>();
-        private bool statsDirty = true;
+        public bool statsDirty = true;
 
         public HealthComponent healthComponent { get; private set; }
         public TeamComponent teamComponent { get; private set; }

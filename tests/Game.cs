@@ -57,13 +57,35 @@ namespace NoLimits.Tests
             return Run.Begin(difficulty, seed);
         }
 
-        /// <summary>A monster of the content set, spawned near the origin on the monster team.</summary>
-        internal static CharacterBody Monster(string name = "Beetle")
+        /// <summary>A spawn card of the content set by its name, such as cscBeetle or iscChest1.</summary>
+        internal static SpawnCard Card(string name)
         {
-            var handle = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<SpawnCard>($"RoR2/Base/{name}/csc{name}.asset");
+            var handle = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<SpawnCard>($"RoR2/Base/{name.Substring(3)}/{name}.asset");
             Engine.Step();
-            return handle.Result.DoSpawn(new Vector3(3, 0, 0), TeamIndex.Monster).GetComponent<CharacterMaster>().GetBody();
+            return handle.Result;
         }
+
+        internal static GameObject Spawn(string card) => Card(card).DoSpawn(new Vector3(3, 0, 0), TeamIndex.Monster);
+
+        internal static CharacterBody Monster(string name = "Beetle") => Spawn("csc" + name).GetComponent<CharacterMaster>().GetBody();
+
+        internal static CharacterBody Player(params (ItemDef item, int count)[] items)
+        {
+            CharacterBody player = GameContent.SpawnPlayer(Vector3.zero);
+            foreach ((ItemDef item, int count) in items) player.inventory.GiveItem(item, count);
+            player.RecalculateStats();
+            return player;
+        }
+
+        /// <summary>Destroys the plugin's object and loads it again, as a restart of the game does.</summary>
+        internal static void Reload()
+        {
+            if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
+            Plugin = (NoLimitsPlugin)Chainloader.LoadPlugin(typeof(NoLimitsPlugin));
+            FinishLoading();
+        }
+
+        internal static void Kill(CharacterBody attacker, CharacterBody victim) => Hit(attacker, victim, 1e7f, type: DamageType.BypassBlock | DamageType.BypassArmor);
 
         internal static void Hit(CharacterBody attacker, CharacterBody victim, float damage, bool crit = false, DamageType type = DamageType.Generic) =>
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, crit = crit, damageType = type, position = victim.corePosition });
