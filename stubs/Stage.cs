@@ -218,8 +218,6 @@ namespace RoR2
             public bool isBoss;
         }
 
-        /// <summary>Placements that fail, one per attempt, as on a crowded map.</summary>
-        public static int blockedPlacements;
 
         public DirectorCardCategorySelection monsterCards;
         public float monsterCredit, creditMultiplier = 1f;
@@ -229,6 +227,8 @@ namespace RoR2
         public int maximumNumberToSpawnBeforeSkipping = 6, maximumNumberOfSpawnsPerWaveOverride;
         public float minSpawnRange, spawnDistanceMultiplier = 1f;
         public bool isBossDirector;
+        /// <summary>Placements that fail, one per attempt, as on a crowded map.</summary>
+        public int blockedPlacements;
         public readonly List<CharacterMaster> spawnedMembers = new List<CharacterMaster>();
         private DirectorMoneyWave[] moneyWaves;
         private DirectorCard currentMonsterCard, _bossOverride;

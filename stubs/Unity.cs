@@ -63,6 +63,7 @@ namespace UnityEngine
             if (b.enabled && !b.destroyed) Engine.Invoke(b, "OnEnable");
         }
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         internal override Object CloneObject()
         {
@@ -86,6 +87,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; else base.name = value; } }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         /// <summary>A fresh component of the same type with this one's public fields, as the engine copies them.</summary>
         internal Component Copy()
         {
