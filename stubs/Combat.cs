@@ -76,6 +76,7 @@ namespace RoR2
         public void RemoveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef, -count);
 
         /// <summary>The equipment cooldown factor of fuel cells, the autocast gesture and recharge boosts.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float CalculateEquipmentCooldownScale()
         {
             int fuel = GetItemCountEffective(RoR2Content.Items.EquipmentMagazine);
@@ -142,6 +143,7 @@ namespace RoR2
         public void GiveMoney(uint amount) => money = (uint)Math.Min(uint.MaxValue, (ulong)money + amount);
 
         /// <summary>Money that also brings the bond item's experience bonus.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void GiveMoneyWithOnLevelUpFreeUnlock(uint amount)
         {
             GiveMoney(amount);
@@ -219,6 +221,7 @@ namespace RoR2
         public void AddBuff(BuffDef buffDef) { buffs[buffDef] = GetBuffCount(buffDef) + 1; MarkAllStatsDirty(); }
         public void RemoveBuff(BuffDef buffDef) => RemoveBuffInternal(buffDef);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             AddBuff(buffDef);
@@ -233,6 +236,7 @@ namespace RoR2
             return end - Time.time;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RemoveBuffInternal(BuffDef buffDef)
         {
             int count = GetBuffCount(buffDef);
@@ -247,11 +251,13 @@ namespace RoR2
         }
 
         /// <summary>One free chest purchase per level gained with the bond item, at most three held.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddFreeChestBuff()
         {
             if (GetBuffCount(RoR2Content.Buffs.FreeUnlocks) < 3) AddBuff(RoR2Content.Buffs.FreeUnlocks);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {
             statsDirty = false;
@@ -314,6 +320,7 @@ namespace RoR2
             private CharacterBody body;
             private float healthFractionToRestorePerSecond = 0.1f;
 
+            [MethodImpl(MethodImplOptions.NoInlining)]
             internal void RecalculateStats()
             {
                 body = healthComponent.body;
@@ -344,6 +351,7 @@ namespace RoR2
         /// <summary>Corpsebloom's restore rate in health per second, 0 without the item.</summary>
         public float repeatHealPerSecond => repeatHeal ? repeatHeal.RestoredPerSecond : 0f;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Heal(float amount)
         {
             if (!alive || amount <= 0f) return;
@@ -359,6 +367,7 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamageProcess(DamageInfo damageInfo)
         {
             if (!alive || godMode) return;
@@ -420,6 +429,7 @@ namespace RoR2
     {
         public float stunnedUntil;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTakeDamageServer(DamageReport damageReport)
         {
             CharacterMaster master = damageReport.attackerMaster;
@@ -440,6 +450,7 @@ namespace RoR2
         public uint baseGoldReward = 10, expReward = 8;
         public uint goldReward { [MethodImpl(MethodImplOptions.NoInlining)] get => baseGoldReward; }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnKilledServer(DamageReport damageReport)
         {
             CharacterBody attacker = damageReport.attackerBody;
@@ -456,6 +467,7 @@ namespace RoR2
         public struct DotStack { public DotIndex dotIndex; public float duration, damageMultiplier; public GameObject attacker; }
         public readonly List<DotStack> dotStackList = new List<DotStack>();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float damageMultiplier, float duration, uint? maxStacksFromAttacker)
         {
             if (!victimObject) return;
@@ -474,6 +486,7 @@ namespace RoR2
         internal static void ServerCharacterExecuted(DamageReport report, float healthLost) => onServerCharacterExecuted?.Invoke(report, healthLost);
 
         /// <summary>The attacker's on-hit item effects.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessHitEnemy(DamageInfo damageInfo, GameObject victim)
         {
             if (!damageInfo.attacker || damageInfo.procCoefficient <= 0f) return;
@@ -505,9 +518,11 @@ namespace RoR2
             static bool LocalCheckRoll(float chance, CharacterMaster master) => Util.CheckRoll(chance, master);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ProcDeathMark(CharacterBody victimBody, CharacterMaster attackerMaster) => victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, 7f);
 
         /// <summary>The killer's on-kill item effects.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnCharacterDeath(DamageReport damageReport)
         {
             CharacterMaster master = damageReport.attackerMaster;

@@ -116,6 +116,7 @@ namespace RoR2
 
         public void RecalculateDifficultyCoefficent() => RecalculateDifficultyCoefficentInternal();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RecalculateDifficultyCoefficentInternal()
         {
             DifficultyDef def = DifficultyCatalog.GetDifficultyDef(selectedDifficulty);
@@ -168,7 +169,7 @@ namespace RoR2
         {
             var table = new ulong[naturalLevelCap + 1];
             for (uint level = 2; level <= naturalLevelCap; level++)
-                table[level] = (ulong)(4d * (Math.Pow(1.55d, level - 1) - 1d) / 0.55d * 5d);
+                table[level] = (ulong)(12d * Math.Pow(level - 1, 2.5d));
             return table;
         }
 
@@ -196,6 +197,7 @@ namespace RoR2
             SetTeamExperience(teamIndex, current + experience < current ? ulong.MaxValue : current + experience);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTeamExperience(TeamIndex teamIndex, ulong newExperience)
         {
             if (teamIndex < 0 || (int)teamIndex >= teamExperience.Length) return;
@@ -281,6 +283,7 @@ namespace RoR2
             public GetTotalItemCountFromTeamArgs(ItemIndex itemIndex) { this.itemIndex = itemIndex; }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int GetTotalItemCountFromTeam(GetTotalItemCountFromTeamArgs args)
         {
             int total = 0;

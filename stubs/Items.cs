@@ -69,6 +69,7 @@ namespace RoR2.Items
             else body.AddTimedBuff(DLC4Content.Buffs.LowHealthOrbSpawnerCooldown, 1f);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessRestoration()
         {
             body.healthComponent.health = body.healthComponent.fullHealth;
@@ -94,6 +95,7 @@ namespace RoR2.Items
             LevelThresholdCheck();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void LevelThresholdCheck()
         {
             if (body.level >= startLevel + 5f * stack) body.inventory.RemoveItem(DLC2Content.Items.OnLevelUpFreeUnlock, stack);
@@ -115,6 +117,7 @@ namespace RoR2
     {
         private int maxCharacterCount;
         public int capacity => maxCharacterCount;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateValues(int itemCount) => maxCharacterCount = 1 + 2 * itemCount;
     }
 
@@ -139,6 +142,7 @@ namespace RoR2
         /// <summary>The strength of the titans the last channel raised.</summary>
         public static float channeledStrength;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool TryStartChannelingTitansServer(int itemCount)
         {
             if (itemCount <= 0) return false;
@@ -161,6 +165,7 @@ namespace RoR2
         {
             internal HoldoutZoneController zone;
             private static readonly int cap = 3;
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public void DoUpdate() => zone.chargeRate = 1f + 0.3f * Math.Min(zone.focusConvergenceCount, cap);
         }
     }

@@ -99,6 +99,7 @@ namespace RoR2
         private void OnDestroy() => instancesList.Remove(this);
         public GenericPickupController.CreatePickupInfo pickupInfo => createPickupInfo;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
         {
             var droplet = new GameObject("PickupDroplet");
@@ -116,6 +117,7 @@ namespace RoR2
             Destroy(gameObject);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void CreatePickup()
         {
             createPickupInfo.position = transform.position;
@@ -155,6 +157,7 @@ namespace RoR2
         }
 
         /// <summary>Drops dropCount pickups fanned out around the chest: the current one, then a fresh roll each.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void BaseItemDrop()
         {
             if (currentPickup.pickupIndex == PickupIndex.none || dropCount < 1) return;
@@ -169,6 +172,7 @@ namespace RoR2
             currentPickup = UniquePickup.none;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void BaseItemOrbSpawn()
         {
             CharacterBody body = opener ? opener.GetComponent<CharacterBody>() : null;
@@ -178,6 +182,7 @@ namespace RoR2
         }
 
         /// <summary>Drops the delusion item when the opener chose it correctly.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DelusionItemDrop(DelusionChestController delusionChestController)
         {
             if (!delusionChestController.isDelusionSelected || !delusionChestController.IsSelectedCorrectly()) return;
@@ -215,6 +220,7 @@ namespace RoR2
             for (int i = 0; i < numOptions && dropTable; i++) generatedPickups.Add(dropTable.GeneratePickup(rng));
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ItemDrop()
         {
             if (generatedPickups == null || generatedPickups.Count == 0) return;
@@ -242,6 +248,7 @@ namespace RoR2
 
         public void Open() => EjectPickupServer(dropTable.GeneratePickup(rng));
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void EjectPickupServer(UniquePickup pickup)
         {
             if (pickup == UniquePickup.none) return;
@@ -267,6 +274,7 @@ namespace RoR2
         }
 
         /// <summary>A purchase: on a win it drops an item, from the doll's table when the doll item rolls.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddShrineStack(Interactor activator)
         {
             chanceDollWin = false;

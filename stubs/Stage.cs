@@ -3,6 +3,7 @@
 // the teleporter with its boss event.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -159,6 +160,7 @@ namespace RoR2
         private void OnDestroy() { if (instance == this) instance = null; }
 
         /// <summary>Builds the stage's monster and interactable cards from the two selections.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RebuildCards(DirectorCardCategorySelection forcedMonsterCategory, DirectorCardCategorySelection forcedInteractableCategory)
         {
             monsterSelection = forcedMonsterCategory ? forcedMonsterCategory.GenerateDirectorCardWeightedSelection() : new WeightedSelection<DirectorCard>();
@@ -240,9 +242,12 @@ namespace RoR2
 
         public const int teamSizeLimit = 40;
 
-        public WeightedSelection<DirectorCard> finalMonsterCardsSelection =>
-            monsterSelection ??= monsterCards ? monsterCards.GenerateDirectorCardWeightedSelection()
+        public WeightedSelection<DirectorCard> finalMonsterCardsSelection
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => monsterSelection ??= monsterCards ? monsterCards.GenerateDirectorCardWeightedSelection()
                 : ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : new WeightedSelection<DirectorCard>();
+        }
 
         private void Awake()
         {
@@ -277,6 +282,7 @@ namespace RoR2
         }
 
         /// <summary>Spawns the current card near the target, choosing a new card when there is none.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AttemptSpawnOnTarget(Transform spawnTarget)
         {
             // A boss director spends only on its boss wave.
@@ -301,6 +307,7 @@ namespace RoR2
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Spawn(SpawnArgs args)
         {
             if (blockedPlacements > 0) { blockedPlacements--; return false; }
@@ -315,6 +322,7 @@ namespace RoR2
         }
 
         /// <summary>Starts a boss wave: the override card if one is set, else a champion from the selection.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetNextSpawnAsBoss()
         {
             isBossDirector = true;

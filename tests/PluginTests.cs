@@ -15,6 +15,8 @@ namespace NoLimits.Tests
 {
     public class PluginTests
     {
+        public PluginTests() => Game.Load();
+
         private static SettingsSnapshot Packet(float xp, float enemy, Module modules, ulong playerExperience = 0)
         {
             var writer = new NetworkWriter();

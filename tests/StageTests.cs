@@ -12,6 +12,8 @@ namespace NoLimits.Tests
 {
     public class StageTests
     {
+        public StageTests() => Game.Load();
+
         private static IEnumerable<DirectorCard> Cards(WeightedSelection<DirectorCard> selection) => Enumerable.Range(0, selection.Count).Select(i => selection.GetChoice(i).value);
         private static string[] Names(WeightedSelection<DirectorCard> selection) => Cards(selection).Select(c => c.spawnCard.name).ToArray();
         private static int Chests(SceneDirector stage) => stage.spawnedInteractables.Count(o => o.GetComponent<ChestBehavior>() || o.GetComponent<RouletteChestController>() || o.GetComponent<OptionChestBehavior>());

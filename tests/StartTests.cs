@@ -8,6 +8,8 @@ namespace NoLimits.Tests
 {
     public class StartTests
     {
+        public StartTests() => Game.Load();
+
         [Fact]
         public void PluginLoadsAndEveryPatchIsApplied()
         {
