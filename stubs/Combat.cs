@@ -519,7 +519,10 @@ namespace RoR2
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ProcDeathMark(CharacterBody victimBody, CharacterMaster attackerMaster) => victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, 7f);
+        private void ProcDeathMark(CharacterBody victimBody, CharacterMaster attackerMaster)
+        {
+            if (!victimBody.HasBuff(RoR2Content.Buffs.DeathMark)) victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, 7f);
+        }
 
         /// <summary>The killer's on-kill item effects.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -131,6 +131,7 @@ namespace RoR2
         {
             if (stage) Destroy(stage);
             foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList.ToArray()) Destroy(master.gameObject);
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToArray()) Destroy(body.gameObject);
             if (instance == this) instance = null;
             onRunDestroyGlobal?.Invoke(this);
         }
