@@ -264,6 +264,7 @@ namespace RoR2
             Inventory items = inventory;
             if (!items) return;
             int syringe = items.GetItemCountEffective(RoR2Content.Items.Syringe);
+            int hoof = items.GetItemCountEffective(RoR2Content.Items.Hoof);
             int critGlasses = items.GetItemCountEffective(RoR2Content.Items.CritGlasses);
             int attackSpeedOnCrit = items.GetItemCountEffective(RoR2Content.Items.AttackSpeedOnCrit);
             int healOnCrit = items.GetItemCountEffective(RoR2Content.Items.HealOnCrit);
@@ -276,7 +277,7 @@ namespace RoR2
             float levelBonus = level - 1f;
             maxHealth = baseMaxHealth * (1f + 0.3f * levelBonus);
             damage = baseDamage * (1f + 0.2f * levelBonus);
-            moveSpeed = baseMoveSpeed;
+            moveSpeed = baseMoveSpeed * Mathf.Pow(1f + 0.28f * hoof, 0.5f);
             if (HasBuff(RoR2Content.Buffs.CloakSpeed)) moveSpeed *= 1.4f;
             float attackSpeedBonus = 1f + 0.15f * syringe;
             attackSpeed = attackSpeedBonus;
@@ -288,7 +289,7 @@ namespace RoR2
             float cooldown = 1f;
             for (int i = 0; i < alienHead; i++) cooldown *= 0.75f;
             for (int i = 0; i < halfCooldowns; i++) cooldown *= 0.5f;
-            if (halfCooldowns > 0) attackSpeed *= 0.5f;
+            attackSpeed /= 1f + halfCooldowns;
             skillCooldownScale = Mathf.Clamp(cooldown, minCooldownCoefficient, 1f);
             utilityCooldownScale = skillCooldownScale;
             if (utilityMagazine > 0) utilityCooldownScale *= 2f / 3f;
@@ -303,9 +304,10 @@ namespace RoR2
         /// <summary>Item counts cached from the inventory when it changes.</summary>
         public struct ItemCounts
         {
-            public int armorPlate, medkit, repeatHeal;
+            public int armorPlate, medkit, repeatHeal, goldOnHurt;
             public ItemCounts(Inventory inventory)
             {
+                goldOnHurt = inventory ? inventory.GetItemCountEffective(DLC1Content.Items.GoldOnHurt) : 0;
                 armorPlate = inventory ? inventory.GetItemCountEffective(RoR2Content.Items.ArmorPlate) : 0;
                 medkit = inventory ? inventory.GetItemCountEffective(RoR2Content.Items.Medkit) : 0;
                 repeatHeal = inventory ? inventory.GetItemCountEffective(RoR2Content.Items.RepeatHeal) : 0;
@@ -392,6 +394,7 @@ namespace RoR2
                 int lens = attacker.inventory.GetItemCountEffective(DLC1Content.Items.CritGlassesVoid);
                 if (lens > 0 && LocalCheckRoll(0.5f * lens * damageInfo.procCoefficient, attackerMaster)) executed = true;
             }
+            if (itemCounts.goldOnHurt > 0 && damage > 0f && body.master) body.master.GiveMoney((uint)(3 + 3 * itemCounts.goldOnHurt));
             float healthBefore = health;
             health = Math.Max(0f, health - damage);
             if (alive && body.isElite && attacker && combinedHealthFraction < attacker.executeEliteHealthFraction) executed = true;
@@ -507,7 +510,7 @@ namespace RoR2
             int hook = inventory.GetItemCountEffective(RoR2Content.Items.BounceNearby);
             if (hook > 0 && LocalCheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(20f * hook * damageInfo.procCoefficient), master))
             {
-                OrbManager.AddOrb(new LightningOrb { attacker = attackerBody, target = victimBody, damageValue = damageInfo.damage });
+                OrbManager.AddOrb(new LightningOrb { attacker = attackerBody, target = victimBody, damageValue = damageInfo.damage * (0.2f + 0.1f * (hook + 1)) });
             }
             int tentacle = inventory.GetItemCountEffective(DLC1Content.Items.SlowOnHitVoid);
             if (tentacle > 0 && LocalCheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(5f * tentacle * damageInfo.procCoefficient), master))

@@ -356,6 +356,7 @@ namespace RoR2
             public static readonly ItemDef BleedOnHitAndExplode = ItemCatalog.Register("BleedOnHitAndExplode", ItemTier.Boss);
             public static readonly ItemDef CritGlasses = ItemCatalog.Register("CritGlasses", ItemTier.Tier1);
             public static readonly ItemDef Syringe = ItemCatalog.Register("Syringe", ItemTier.Tier1);
+            public static readonly ItemDef Hoof = ItemCatalog.Register("Hoof", ItemTier.Tier1);
             public static readonly ItemDef Icicle = ItemCatalog.Register("Icicle", ItemTier.Tier3);
             public static readonly ItemDef Medkit = ItemCatalog.Register("Medkit", ItemTier.Tier1);
             public static readonly ItemDef Phasing = ItemCatalog.Register("Phasing", ItemTier.Tier2);
@@ -395,6 +396,7 @@ namespace RoR2
             public static readonly ItemDef BearVoid = ItemCatalog.Register("BearVoid", ItemTier.VoidTier1);
             public static readonly ItemDef SlowOnHitVoid = ItemCatalog.Register("SlowOnHitVoid", ItemTier.VoidTier1);
             public static readonly ItemDef EquipmentMagazineVoid = ItemCatalog.Register("EquipmentMagazineVoid", ItemTier.VoidTier1);
+            public static readonly ItemDef GoldOnHurt = ItemCatalog.Register("GoldOnHurt", ItemTier.Tier1);
         }
     }
 

@@ -72,7 +72,7 @@ namespace RoR2.Items
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessRestoration()
         {
-            body.healthComponent.health = body.healthComponent.fullHealth;
+            body.healthComponent.health = Math.Min(body.healthComponent.fullHealth, body.healthComponent.health + body.healthComponent.fullHealth * (0.25f + 0.25f * stack));
             var transformation = new ItemTransformation { originalItem = DLC4Content.Items.LowHealthOrbSpawner, newItem = DLC4Content.Items.LowHealthOrbSpawnerConsumed };
             transformation.maxToTransform = int.MaxValue;
             transformation.TryTransform(body.inventory);

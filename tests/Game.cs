@@ -22,6 +22,8 @@ namespace NoLimits.Tests
 
         /// <summary>Everything the plugin and the game wrote since the process started.</summary>
         internal static string Log => log.ToString();
+        /// <summary>What was written while the plugin loaded and the game finished loading.</summary>
+        internal static string LoadLog { get; private set; }
 
         private sealed class Tee : StringWriter
         {
@@ -37,6 +39,7 @@ namespace NoLimits.Tests
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "nolimits-tests-" + Environment.ProcessId);
             Plugin = (NoLimitsPlugin)Chainloader.LoadPlugins(typeof(NoLimitsPlugin).Assembly).Single();
             FinishLoading();
+            LoadLog = Log;
         }
 
         /// <summary>Signals that the game finished loading and steps frames until the plugin's content is ready.</summary>

@@ -14,8 +14,8 @@ namespace NoLimits.Tests
         public void PluginLoadsAndEveryPatchIsApplied()
         {
             Game.Load();
-            Assert.Contains("No Limits loaded;", Game.Log);
-            Assert.DoesNotContain("Exception", Game.Log);
+            Assert.Contains("No Limits loaded;", Game.LoadLog);
+            Assert.DoesNotContain("Exception", Game.LoadLog);
             foreach (string method in new[] { "ProcessHitEnemy", "OnCharacterDeath" })
             {
                 int branches = int.Parse(Regex.Match(Game.Log, $"Native overflow: {method} effect branches=(\\d+)").Groups[1].Value);
