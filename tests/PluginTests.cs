@@ -223,9 +223,16 @@ namespace NoLimits.Tests
         public void DestroyingThePluginRemovesItsHooksAndPatches()
         {
             Game.Load();
+            var handles = ((System.Collections.IEnumerable)AccessTools.Field(typeof(ContentPool), "Handles").GetValue(null))
+                .Cast<UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle>().ToList();
+            var credits = new System.Collections.Generic.List<int>();
+            Action<R2API.DirectorAPI.StageSettings, R2API.DirectorAPI.StageInfo> record = (settings, _) => credits.Add(settings.SceneDirectorMonsterCredits);
             UnityEngine.Object.Destroy(Game.Plugin.gameObject);
+            R2API.DirectorAPI.StageSettingsActions += record;
             try
             {
+                Assert.NotEmpty(handles);
+                Assert.All(handles, h => Assert.False(h.IsValid()));
                 Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(NoLimitsPlugin.Guid));
                 Assert.False(ContentPool.Ready || NativeProcOverflow.Ready);
                 int selected = Regex.Matches(Game.Log, "Selected No Limits").Count;
@@ -236,9 +243,12 @@ namespace NoLimits.Tests
                 Assert.Equal(1, ChestDrops());
                 Game.Kill(player, Game.Monster());
                 Assert.Equal(10u, player.master.money);
+                Run.instance.EnterStage("plains");
+                Assert.Equal(new[] { 60 }, credits);
             }
             finally
             {
+                R2API.DirectorAPI.StageSettingsActions -= record;
                 Run.instance?.End();
                 Game.Reload();
             }
