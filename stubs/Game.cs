@@ -57,7 +57,6 @@ namespace RoR2
             new DifficultyDef(2, "DIFFICULTY_NORMAL_NAME", "", "", new Color(1, 1, 0), "normal", false),
             new DifficultyDef(3, "DIFFICULTY_HARD_NAME", "", "", new Color(1, 0, 0), "hard", true)
         };
-        public static int difficultyCount => defs.Count;
         /// <summary>Adds a definition past the game's own and returns its index.</summary>
         public static DifficultyIndex Add(DifficultyDef def) { defs.Add(def); return (DifficultyIndex)(defs.Count - 1); }
         public static DifficultyDef GetDifficultyDef(DifficultyIndex index) => index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
@@ -265,6 +264,8 @@ namespace RoR2
         /// <summary>An int from min up to, not including, maxExclusive.</summary>
         public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)((long)maxExclusive - minInclusive));
         public float RangeFloat(float min, float max) => min + (max - min) * nextNormalizedFloat;
+        /// <summary>A generator for one chest or shrine, seeded from the run's treasure generator.</summary>
+        public static Xoroshiro128Plus ForTreasure() => new Xoroshiro128Plus(Run.instance ? Run.instance.treasureRng.nextUlong : 0UL);
     }
 
     public static class Util
@@ -370,14 +371,11 @@ namespace RoR2
             public static readonly ItemDef EquipmentMagazine = ItemCatalog.Register("EquipmentMagazine", ItemTier.Tier2);
             public static readonly ItemDef AutoCastEquipment = ItemCatalog.Register("AutoCastEquipment", ItemTier.Lunar);
             public static readonly ItemDef BoostEquipmentRecharge = ItemCatalog.Register("BoostEquipmentRecharge", ItemTier.Tier1);
-            public static readonly ItemDef FocusConvergence = ItemCatalog.Register("FocusConvergence", ItemTier.Lunar);
-            public static readonly ItemDef ShieldOnly = ItemCatalog.Register("ShieldOnly", ItemTier.Lunar);
         }
         public static class Buffs
         {
             public static readonly BuffDef DeathMark = ItemCatalog.Buff("DeathMark", true);
             public static readonly BuffDef CloakSpeed = ItemCatalog.Buff("CloakSpeed");
-            public static readonly BuffDef Cloak = ItemCatalog.Buff("Cloak");
             public static readonly BuffDef Nullified = ItemCatalog.Buff("Nullified", true);
             public static readonly BuffDef PhasingCooldown = ItemCatalog.Buff("PhasingCooldown");
             public static readonly BuffDef MedkitHeal = ItemCatalog.Buff("MedkitHeal");
@@ -406,7 +404,6 @@ namespace RoR2
         {
             public static readonly ItemDef ExtraShrineItem = ItemCatalog.Register("ExtraShrineItem", ItemTier.Tier2);
             public static readonly ItemDef OnLevelUpFreeUnlock = ItemCatalog.Register("OnLevelUpFreeUnlock", ItemTier.Tier2);
-            public static readonly ItemDef AttackSpeedPerNearbyAllyOrEnemy = ItemCatalog.Register("AttackSpeedPerNearbyAllyOrEnemy", ItemTier.Tier3);
         }
     }
 

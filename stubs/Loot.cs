@@ -138,7 +138,7 @@ namespace RoR2
 
         private void Awake()
         {
-            rng = new Xoroshiro128Plus(Run.instance ? Run.instance.treasureRng.nextUlong : 0UL);
+            rng = Xoroshiro128Plus.ForTreasure();
             Roll();
         }
 
@@ -210,7 +210,7 @@ namespace RoR2
 
         private void Awake()
         {
-            rng = new Xoroshiro128Plus(Run.instance ? Run.instance.treasureRng.nextUlong : 0UL);
+            rng = Xoroshiro128Plus.ForTreasure();
             Roll();
         }
 
@@ -241,7 +241,7 @@ namespace RoR2
 
         private void Awake()
         {
-            rng = new Xoroshiro128Plus(Run.instance ? Run.instance.treasureRng.nextUlong : 0UL);
+            rng = Xoroshiro128Plus.ForTreasure();
             ejectionTransform = new GameObject(name + " Ejection").transform;
             ejectionTransform.position = transform.position + Vector3.up;
         }
@@ -269,7 +269,7 @@ namespace RoR2
 
         private void Awake()
         {
-            rng = new Xoroshiro128Plus(Run.instance ? Run.instance.treasureRng.nextUlong : 0UL);
+            rng = Xoroshiro128Plus.ForTreasure();
             dropletOrigin = transform;
         }
 
