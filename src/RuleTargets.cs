@@ -1,6 +1,4 @@
 using System;
-using MonoMod.Cil;
-using Mono.Cecil;
 using RoR2;
 using RoR2.Items;
 using UnityEngine;
