@@ -23,13 +23,10 @@ if (difficulty == DifficultyIndex.Invalid)
     return 1;
 }
 Run run = Run.Begin(difficulty, 12345UL);
-GameContent.SpawnPlayer(Vector3.zero);
 SceneDirector stage = run.EnterStage("plains");
 Console.WriteLine($"Stage plains on {Language.GetString(DifficultyCatalog.GetDifficultyDef(difficulty).nameToken)}: {stage.spawnedInteractables.Count} interactables, {stage.spawnedMonsters.Count} monsters.");
 Engine.Step(250);
-TeleporterInteraction.instance.Activate();
-Engine.Step(250);
-Console.WriteLine($"After 10 seconds: {CharacterBody.readOnlyInstancesList.Count} bodies, ambient level {run.ambientLevel:0.00}.");
+Console.WriteLine($"After 5 seconds: {CharacterBody.readOnlyInstancesList.Count} bodies, ambient level {run.ambientLevel:0.00}.");
 run.End();
 Engine.Step();
 return 0;
