@@ -37,18 +37,14 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly CharacterMaster victimMaster, attackerMaster;
+        public readonly CharacterMaster attackerMaster;
         public readonly TeamIndex victimTeamIndex, attackerTeamIndex = TeamIndex.None;
-        public readonly float damageDealt, combinedHealthBeforeDamage;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
-            this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim.body;
-            victimMaster = victimBody.master;
             victimTeamIndex = victimBody.teamComponent.teamIndex;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (!attackerBody) return;
@@ -395,11 +391,10 @@ namespace RoR2
                 if (lens > 0 && LocalCheckRoll(0.5f * lens * damageInfo.procCoefficient, attackerMaster)) executed = true;
             }
             if (itemCounts.goldOnHurt > 0 && damage > 0f && body.master) body.master.GiveMoney((uint)(3 + 3 * itemCounts.goldOnHurt));
-            float healthBefore = health;
             health = Math.Max(0f, health - damage);
             if (alive && body.isElite && attacker && combinedHealthFraction < attacker.executeEliteHealthFraction) executed = true;
             if ((damageInfo.damageType & DamageType.VoidDeath) != 0 && (body.bodyFlags & CharacterBody.BodyFlags.ImmuneToVoidDeath) == 0) health = 0f;
-            var report = new DamageReport(damageInfo, this, damage, healthBefore);
+            var report = new DamageReport(damageInfo, this);
             if (executed && alive && (body.bodyFlags & CharacterBody.BodyFlags.ImmuneToExecutes) == 0)
             {
                 float healthLost = health;

@@ -263,7 +263,6 @@ namespace RoR2
         public PickupDropTable dropTable, chanceDollDropTable;
         public Transform dropletOrigin;
         public float failureChance = 0.45f;
-        public int successfulPurchaseCount;
         private bool chanceDollWin;
         private Xoroshiro128Plus rng;
 
@@ -279,7 +278,6 @@ namespace RoR2
         {
             chanceDollWin = false;
             if (rng.nextNormalizedFloat < failureChance) return;
-            successfulPurchaseCount++;
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
             int dolls = body && body.inventory ? body.inventory.GetItemCountEffective(DLC2Content.Items.ExtraShrineItem) : 0;
             PickupDropTable table = dropTable;
