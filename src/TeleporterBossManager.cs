@@ -61,12 +61,14 @@ namespace NoLimits {
                 var w=new Wave{Target=RandomSource.Inclusive(Math.Min(cfg.TeleporterBossMin.Value,cfg.TeleporterBossMax.Value),Math.Max(cfg.TeleporterBossMin.Value,cfg.TeleporterBossMax.Value))};
                 if(DifficultyManager.True&&cfg.TrueAllowRegularBossesEverywhere.Value){
                     // Keep True on the regular teleporter pool, but never substitute one of
-                    // the rare, hidden-realm, or permanent companion bosses.
+                    // the rare, hidden-realm, or permanent companion bosses, nor replace a special
+                    // encounter already set as the override.
                     var bosses=ContentPool.Cards.FindAll(ContentPool.TeleporterEligible);
                     // Returning before Waves.Add leaves no entry, so the postfix and the spawn
                     // patches all fall through to native behaviour.
                     if(bosses.Count==0){NoLimitsPlugin.Log.LogError("True boss pool unavailable; leaving native teleporter event unchanged."); return;}
-                    t.bossDirector.OverrideNextBossCard(bosses[RandomSource.Inclusive(0,bosses.Count-1)],false);
+                    var over=(DirectorCard)AccessTools.Field(typeof(CombatDirector),"_bossOverride").GetValue(__instance);
+                    if(over==null||ContentPool.IsOrdinaryBoss(over.GetSpawnCard())) t.bossDirector.OverrideNextBossCard(bosses[RandomSource.Inclusive(0,bosses.Count-1)],false);
                 }
                 Waves.Add(__instance,w);
             }

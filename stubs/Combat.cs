@@ -1,6 +1,7 @@
 // Stand-in for the game (namespaces RoR2, RoR2.Orbs): characters and their masters, inventories,
 // stats, damage, on-hit and on-kill item effects, stuns, damage over time and kill rewards. The methods
-// the mod patches keep the IL shapes listed in shared/STANDIN.md; the rest is as plain as it can be.
+// the mod patches keep the IL shapes their transpilers look for (see the README's Stand-ins section); the
+// rest is as plain as it can be.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

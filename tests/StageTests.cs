@@ -174,16 +174,21 @@ namespace NoLimits.Tests
         [Fact]
         public void SpecialTeleporterEncounterKeepsItsNativeWave()
         {
-            Game.Start(Game.Lite);
-            Run.instance.EnterStage("plains");
-            TeleporterInteraction teleporter = TeleporterInteraction.instance;
-            teleporter.bossDirector.OverrideNextBossCard(new DirectorCard { spawnCard = Game.Card("cscBrother") }, false);
-            teleporter.Activate();
-            Engine.Step(300);
-            Assert.Null(TeleporterBossManager.Get(teleporter.bossDirector));
-            Assert.EndsWith("BrotherBody(Clone)", teleporter.bossDirector.spawnedMembers.Single().GetBody().name);
-            Assert.Contains("Special or unavailable teleporter encounter: native event preserved.", Game.Log);
-            Run.instance.End();
+            foreach (DifficultyIndex difficulty in new[] { Game.Lite, Game.True })
+            {
+                Game.Start(difficulty);
+                int mark = Game.Log.Length;
+                Run.instance.EnterStage("plains");
+                TeleporterInteraction teleporter = TeleporterInteraction.instance;
+                teleporter.bossDirector.OverrideNextBossCard(new DirectorCard { spawnCard = Game.Card("cscBrother") }, false);
+                teleporter.Activate();
+                Engine.Step(300);
+                Assert.Null(TeleporterBossManager.Get(teleporter.bossDirector));
+                Assert.EndsWith("BrotherBody(Clone)", teleporter.bossDirector.spawnedMembers.Single().GetBody().name);
+                Assert.Contains("Special or unavailable teleporter encounter: native event preserved.", Game.Log.Substring(mark));
+                Assert.DoesNotContain("TELEPORTER quota", Game.Log.Substring(mark));
+                Run.instance.End();
+            }
         }
     }
 }
