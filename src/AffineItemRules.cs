@@ -147,8 +147,8 @@ namespace NoLimits {
           code.opcode == OpCodes.Conv_I4 || code.opcode == OpCodes.Conv_U4) {
         Expr sub = Parse(codes, ref cursor, locals, owner, depth + 1);
         if (sub != null) {
-          sub.Floating |= code.opcode == OpCodes.Conv_R4 || code.opcode == OpCodes.Conv_R8;
-          sub.Double |= code.opcode == OpCodes.Conv_R8;
+          sub.Floating = code.opcode == OpCodes.Conv_R4 || code.opcode == OpCodes.Conv_R8;
+          sub.Double = code.opcode == OpCodes.Conv_R8;
         }
         return sub;
       }
@@ -282,11 +282,11 @@ namespace NoLimits {
           }
           // GetItemCount stored straight into a local registers that local, using the ItemDef
           // field loaded just before the call.
-          if (i > 0 && i + 1 < codes.Count && codes[i].operand is MethodInfo method &&
+          if (i > 1 && codes[i - 1].operand is MethodInfo method &&
               method.DeclaringType == typeof(Inventory) &&
               method.Name.StartsWith("GetItemCount", StringComparison.Ordinal) &&
-              codes[i - 1].operand is FieldInfo item && item.FieldType == typeof(ItemDef)) {
-            int localIndex = Local(codes[i + 1], true);
+              codes[i - 2].operand is FieldInfo item && item.FieldType == typeof(ItemDef)) {
+            int localIndex = Local(codes[i], true);
             if (localIndex >= 0)
               locals[localIndex] = new Count { Item = item,
                 Key = localIndex + ":" + item, Load = new List<CodeInstruction> {
@@ -310,8 +310,8 @@ namespace NoLimits {
               codes[after].opcode == OpCodes.Conv_R8)) after++;
             if (after < codes.Count && (codes[after].opcode == OpCodes.Div))
               continue;
-            if (after + 1 < codes.Count && codes[after + 1].operand is MethodInfo invariant &&
-              invariant.Name == "Pow")
+            if (codes.Skip(after).Take(2).Any(c => c.operand is MethodInfo invariant &&
+              invariant.Name == "Pow"))
               continue;
             candidates.Add(new Rule { Start = expr.Start, End = i, Expr = expr });
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
 using RoR2;
 using RoR2.Items;
 using RoR2.Orbs;
@@ -13,6 +15,10 @@ namespace NoLimits.Tests
         public StackingTests() => Game.Load();
 
         private static T Behavior<T>(CharacterBody body) where T : BaseItemBodyBehavior => body.GetComponent<T>();
+
+        /// <summary>An item term taken in floating point and converted back to int inside the sum.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ConvertedGold(Inventory inventory) => 3 + (int)(3f * inventory.GetItemCountEffective(DLC1Content.Items.GoldOnHurt));
 
         [Fact]
         public void AffineItemSumsGainTheFirstCopysValuePerExtraCopy()
@@ -34,6 +40,10 @@ namespace NoLimits.Tests
             CharacterBody hurt = Game.Player((DLC1Content.Items.GoldOnHurt, 4));
             Game.Hit(monster, hurt, 1f);
             Assert.Equal(15u + 9u, hurt.master.money);
+            var harmony = new Harmony("test.converted");
+            harmony.Patch(AccessTools.Method(typeof(StackingTests), nameof(ConvertedGold)), transpiler: new HarmonyMethod(AccessTools.Method(AccessTools.Inner(typeof(AffineItemRules), "ItemMethods"), "Transpiler")));
+            try { Assert.Equal(15 + 9, ConvertedGold(hurt.inventory)); }
+            finally { harmony.UnpatchAll("test.converted"); }
             Run.instance.End();
         }
 
