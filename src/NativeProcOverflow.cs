@@ -199,7 +199,12 @@ namespace NoLimits
                 {
                     foreach (Loop closing in loops.Where(l => l.End == i).OrderByDescending(l => l.Call))
                     {
-                        yield return new CodeInstruction(OpCodes.Ldloc, closing.Counter);
+                        // Every jump to the end, a nested condition's as well, counts down first;
+                        // a roll that failed leaves the counter at 0, so it falls through.
+                        CodeInstruction countDown = new CodeInstruction(OpCodes.Ldloc, closing.Counter);
+                        countDown.labels.AddRange(code[i].labels);
+                        code[i].labels.Clear();
+                        yield return countDown;
                         yield return new CodeInstruction(OpCodes.Ldc_I4_1);
                         yield return new CodeInstruction(OpCodes.Sub);
                         yield return new CodeInstruction(OpCodes.Stloc, closing.Counter);

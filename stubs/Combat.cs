@@ -506,7 +506,10 @@ namespace RoR2
             int hook = inventory.GetItemCountEffective(RoR2Content.Items.BounceNearby);
             if (hook > 0 && LocalCheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(20f * hook * damageInfo.procCoefficient), master))
             {
-                OrbManager.AddOrb(new LightningOrb { attacker = attackerBody, target = victimBody, damageValue = damageInfo.damage * (0.2f + 0.1f * (hook + 1)) });
+                LightningOrb orb = new LightningOrb { attacker = attackerBody, target = victimBody, damageValue = damageInfo.damage * (0.2f + 0.1f * (hook + 1)) };
+                OrbManager.AddOrb(orb);
+                // A nested condition ends the effect, so its failure jumps to the effect's end.
+                if (damageInfo.crit) orb.damageValue *= attackerBody.critMultiplier;
             }
             int tentacle = inventory.GetItemCountEffective(DLC1Content.Items.SlowOnHitVoid);
             if (tentacle > 0 && LocalCheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(5f * tentacle * damageInfo.procCoefficient), master))
