@@ -112,7 +112,7 @@ namespace NoLimits {
                 AccessTools.Field(typeof(CombatDirector),"hasStartedWave").SetValue(__instance,false); w.FailedAttempts++;
                 // Every 8th failure multiplies the distance by 1.25, capped at 8: 1, 1.25, 1.5625
                 // and so on.
-                if(w.FailedAttempts%8==0){ __instance.minSpawnRange=float.MaxValue; __instance.spawnDistanceMultiplier=Math.Min(8f,Math.Max(1f,__instance.spawnDistanceMultiplier)*1.25f); __instance.increaseSpawnDistanceOnFailure=true; }
+                if(w.FailedAttempts%8==0){ __instance.minSpawnRange=0f; __instance.spawnDistanceMultiplier=Math.Min(8f,Math.Max(1f,__instance.spawnDistanceMultiplier)*1.25f); __instance.increaseSpawnDistanceOnFailure=true; }
             }
         }
         [HarmonyPatch(typeof(CombatDirector),nameof(CombatDirector.Spawn),new Type[]{typeof(CombatDirector.SpawnArgs)})]

@@ -312,7 +312,9 @@ namespace RoR2
         {
             if (blockedPlacements > 0) { blockedPlacements--; return false; }
             DirectorPlacementRule rule = args.placementRule;
-            float distance = rng.RangeFloat(Math.Min(rule.minDistance, rule.maxDistance), rule.maxDistance);
+            // No node lies in a ring whose inner edge is past its outer edge.
+            if (rule.minDistance > rule.maxDistance) return false;
+            float distance = rng.RangeFloat(rule.minDistance, rule.maxDistance);
             Vector3 position = rule.position + Quaternion.AngleAxis(rng.RangeFloat(0, 360), Vector3.up) * Vector3.forward * distance;
             GameObject spawned = args.card.spawnCard.DoSpawn(position, TeamIndex.Monster);
             CharacterMaster master = spawned.GetComponent<CharacterMaster>();
