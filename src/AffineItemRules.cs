@@ -46,7 +46,7 @@ namespace NoLimits {
     /// Returns the slot that a store (or load) names, or -1 if the instruction is not that kind of
     /// local access.
     /// </summary>
-    static int Local(CodeInstruction code, bool store) {
+    internal static int Local(CodeInstruction code, bool store) {
       OpCode op = code.opcode;
       if (store) {
         if (op == OpCodes.Stloc_0) return 0;
@@ -65,9 +65,6 @@ namespace NoLimits {
       if (code.operand is LocalVariableInfo info) return info.LocalIndex;
       return Convert.ToInt32(code.operand);
     }
-
-    // Local-slot bridge.
-    internal static int LocalIndex(CodeInstruction code, bool store) => Local(code, store);
 
     class Count {
       internal FieldInfo  Item;
@@ -125,8 +122,8 @@ namespace NoLimits {
       int load = Local(code, false);
       if (load >= 0 && locals.TryGetValue(load, out Count known))
         return new Expr { Count = known, Slope = 1, Start = end };
-      if (code.operand is MethodInfo count && count.DeclaringType == typeof(Inventory) &&
-          count.Name.StartsWith("GetItemCount", StringComparison.Ordinal) && cursor >= 0 &&
+      if (code.operand is MethodInfo method && method.DeclaringType == typeof(Inventory) &&
+          method.Name.StartsWith("GetItemCount", StringComparison.Ordinal) && cursor >= 0 &&
           codes[cursor].operand is FieldInfo item && item.FieldType == typeof(ItemDef)) {
         // The reference that GetItemCount is called on must resolve back to an argument or local.
         // Only then can the whole load be copied and replayed later.
@@ -233,8 +230,8 @@ namespace NoLimits {
       /// </summary>
       static IEnumerable<MethodBase> TargetMethods() {
         Assembly server = typeof(Run).Assembly;
-        foreach (string twin in RuleTargets.Behaviors) {
-          string[] a = twin.Split('|');
+        foreach (string behavior in RuleTargets.Behaviors) {
+          string[] a = behavior.Split('|');
           Type c = server.GetType(a[0]), d = server.GetType(a[1]);
           if (c != null && d != null) AffineItemRules.Behaviors[c] = AccessTools.Field(d, a[2]);
         }
@@ -310,8 +307,8 @@ namespace NoLimits {
               codes[after].opcode == OpCodes.Conv_R8)) after++;
             if (after < codes.Count && (codes[after].opcode == OpCodes.Div))
               continue;
-            if (codes.Skip(after).Take(2).Any(c => c.operand is MethodInfo invariant &&
-              invariant.Name == "Pow"))
+            if (codes.Skip(after).Take(2).Any(c => c.operand is MethodInfo call &&
+              call.Name == "Pow"))
               continue;
             candidates.Add(new Rule { Start = expr.Start, End = i, Expr = expr });
         }

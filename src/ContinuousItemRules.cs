@@ -205,7 +205,7 @@ namespace NoLimits
                     if (code[i - 1].operand is System.Reflection.FieldInfo item && item.FieldType == typeof(ItemDef)
                         && code[i].operand is System.Reflection.MethodInfo method
                         && method.DeclaringType == typeof(Inventory) && method.Name == nameof(Inventory.GetItemCountEffective)
-                        && AffineItemRules.LocalIndex(code[i + 1], true) is int index && index >= 0)
+                        && AffineItemRules.Local(code[i + 1], true) is int index && index >= 0)
                         localItem[index] = item.Name;
                 }
 
@@ -217,21 +217,21 @@ namespace NoLimits
                         continue;
                     // Only "blt" branches that compare against a local known to hold an AlienHead
                     // or HalfAttackSpeedHalfCooldowns count are treated as per-stack loops.
-                    if (!(AffineItemRules.LocalIndex(code[i - 1], false) is var loaded) || loaded < 0
+                    if (!(AffineItemRules.Local(code[i - 1], false) is var loaded) || loaded < 0
                         || !localItem.TryGetValue(loaded, out string skillItem) || skillItem is not ("AlienHead" or "HalfAttackSpeedHalfCooldowns"))
                         continue;
 
-                    var item = (System.Reflection.Emit.Label)code[i].operand;
-                    int branch = code.FindIndex(c => c.labels.Contains(item));
+                    var bodyStart = (System.Reflection.Emit.Label)code[i].operand;
+                    int branch = code.FindIndex(c => c.labels.Contains(bodyStart));
                     if (branch < 0)
                         continue;
                     // The constant searched inside the loop body identifies the per-stack
                     // multiplier, 0.75 for AlienHead and 0.5 otherwise. A match within 0.00001
                     // tolerates float encoding.
-                    float denominator = skillItem == "AlienHead" ? 0.75f : 0.5f;
+                    float multiplier = skillItem == "AlienHead" ? 0.75f : 0.5f;
                     for (int site = branch; site < i; site++)
                         if (code[site].opcode == System.Reflection.Emit.OpCodes.Ldc_R4
-                            && Math.Abs((float)code[site].operand - denominator) < 0.00001f)
+                            && Math.Abs((float)code[site].operand - multiplier) < 0.00001f)
                         {
                             // The multiplier constant is kept on the stack and LoopFactor receives
                             // it with the captured item-count local, turning the repeated
@@ -442,25 +442,25 @@ namespace NoLimits
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> input,
                 System.Reflection.MethodBase __originalMethod)
             {
-                var mathClamp = AccessTools.Method(typeof(Util), nameof(Util.ConvertAmplificationPercentageIntoReductionPercentage));
-                bool proc = __originalMethod.DeclaringType == typeof(SetStateOnHurt);
+                var reduction = AccessTools.Method(typeof(Util), nameof(Util.ConvertAmplificationPercentageIntoReductionPercentage));
+                bool stun = __originalMethod.DeclaringType == typeof(SetStateOnHurt);
                 bool durationArgument = false;
                 foreach (CodeInstruction instruction in input)
                 {
-                    if (instruction.Calls(mathClamp))
+                    if (instruction.Calls(reduction))
                     {
                         // StunChance needs the DamageReport, so argument 1 is pushed before the
                         // replaced call.
-                        if (proc)
+                        if (stun)
                             yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1);
                         instruction.opcode = System.Reflection.Emit.OpCodes.Call;
                         instruction.operand = AccessTools.Method(typeof(ContinuousItemRules),
-                            proc ? nameof(StunChance) : nameof(RawChance));
+                            stun ? nameof(StunChance) : nameof(RawChance));
                     }
 
                     // StunDuration is injected once, right before the first SetStun call, so it
                     // rewrites the duration already on the stack.
-                    if (instruction.operand is System.Reflection.MethodInfo method && proc && !durationArgument
+                    if (instruction.operand is System.Reflection.MethodInfo method && stun && !durationArgument
                         && method.DeclaringType == typeof(SetStateOnHurt) && method.Name == nameof(SetStateOnHurt.SetStun))
                     {
                         yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1);

@@ -107,8 +107,8 @@ namespace NoLimits
   }
   static int Local(CodeInstruction c)
   {
-   int ld = AffineItemRules.LocalIndex(c, false); if (ld >= 0) return ld;
-   int st = AffineItemRules.LocalIndex(c, true); if (st >= 0) return st;
+   int ld = AffineItemRules.Local(c, false); if (ld >= 0) return ld;
+   int st = AffineItemRules.Local(c, true); if (st >= 0) return st;
    if (c.opcode != OpCodes.Ldloca && c.opcode != OpCodes.Ldloca_S) return -1;
    LocalBuilder b = c.operand as LocalBuilder; if (b != null) return b.LocalIndex;
    LocalVariableInfo i = c.operand as LocalVariableInfo; return i != null ? i.LocalIndex : Convert.ToInt32(c.operand);
@@ -158,7 +158,7 @@ namespace NoLimits
     if (c.blocks.Count > 0) throw new InvalidOperationException("Exception region inside deferred effect " + method.Name);
     int a = Argument(c), local = Local(c);
     if (a >= 0) il.Emit(c.opcode == OpCodes.Ldarga || c.opcode == OpCodes.Ldarga_S ? OpCodes.Ldloca : c.opcode == OpCodes.Starg || c.opcode == OpCodes.Starg_S ? OpCodes.Stloc : OpCodes.Ldloc, arg[a]);
-    else if (local >= 0) il.Emit(c.opcode == OpCodes.Ldloca || c.opcode == OpCodes.Ldloca_S ? OpCodes.Ldloca : AffineItemRules.LocalIndex(c, true) >= 0 ? OpCodes.Stloc : OpCodes.Ldloc, loc[local]);
+    else if (local >= 0) il.Emit(c.opcode == OpCodes.Ldloca || c.opcode == OpCodes.Ldloca_S ? OpCodes.Ldloca : AffineItemRules.Local(c, true) >= 0 ? OpCodes.Stloc : OpCodes.Ldloc, loc[local]);
     else if (c.opcode == OpCodes.Ret) il.Emit(OpCodes.Br, exit);
     else
     {
