@@ -65,7 +65,7 @@ namespace NoLimits
                 {
                     chest.Roll();
                     chest.dropCount = 1;
-                    AccessTools.Method(typeof(ChestBehavior), "BaseItemDrop", null, null).Invoke(chest, null);
+                    AccessTools.Method(typeof(ChestBehavior), "BaseItemDrop").Invoke(chest, null);
                 }
             }
             finally
@@ -107,7 +107,7 @@ namespace NoLimits
             private static bool Prefix(ChestBehavior __instance)
             {
                 if (!DifficultyManager.Server || !Rules.Enabled(Module.Loot)) return true;
-                AccessTools.Method(typeof(ChestBehavior), "BaseItemDrop", null, null).Invoke(__instance, null);
+                AccessTools.Method(typeof(ChestBehavior), "BaseItemDrop").Invoke(__instance, null);
                 return false;
             }
         }
@@ -219,7 +219,7 @@ namespace NoLimits
                             // restored each pass, so angles stay relative to the original and
                             // later ejects are unaffected.
                             __instance.ejectionTransform.rotation = Quaternion.AngleAxis(360f * i / __state, Vector3.up) * rotation;
-                            AccessTools.Method(typeof(RouletteChestController), "EjectPickupServer", null, null).Invoke(__instance, new object[] { pickup });
+                            AccessTools.Method(typeof(RouletteChestController), "EjectPickupServer").Invoke(__instance, new object[] { pickup });
                         }
                         finally
                         {

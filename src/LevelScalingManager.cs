@@ -29,7 +29,7 @@ static class LevelScalingManager
 
         // Anything at or above ulong.MaxValue saturates to it, and that value is treated as
         // unreachable by Level.
-        return raw < 18_446_744_073_709_551_615m ? (ulong)raw : ulong.MaxValue;
+        return raw < ulong.MaxValue ? (ulong)raw : ulong.MaxValue;
     }
 
     /// <summary>

@@ -66,15 +66,15 @@ static class MonsterDirectorManager
             return false;
         }
 
-        TeleporterInteraction p = TeleporterInteraction.instance;
+        TeleporterInteraction teleporter = TeleporterInteraction.instance;
 
-        if (p && (director == p.bossDirector || director == p.companionBoss))
+        if (teleporter && (director == teleporter.bossDirector || director == teleporter.companionBoss))
         {
             return false;
         }
 
         return DirectorAPI.IsStageCombatDirector(director) ||
-            (p && director == p.bonusDirector);
+            (teleporter && director == teleporter.bonusDirector);
     }
 
     static void Apply(CombatDirector director)
@@ -94,11 +94,11 @@ static class MonsterDirectorManager
         director.creditMultiplier *= Credits;
 
         // Money waves are scaled by the same credit multiplier.
-        if (HarmonyLib.AccessTools.Field(typeof(CombatDirector), "moneyWaves").GetValue(director) is Array waves)
+        if (AccessTools.Field(typeof(CombatDirector), "moneyWaves").GetValue(director) is Array waves)
         {
             foreach (object wave in waves)
             {
-                System.Reflection.FieldInfo field = HarmonyLib.AccessTools.Field(wave.GetType(), "multiplier");
+                System.Reflection.FieldInfo field = AccessTools.Field(wave.GetType(), "multiplier");
                 field.SetValue(wave, (float)field.GetValue(wave) * Credits);
             }
         }
@@ -138,9 +138,9 @@ static class MonsterDirectorManager
                 return;
             }
 
-            TeleporterInteraction p = TeleporterInteraction.instance;
+            TeleporterInteraction teleporter = TeleporterInteraction.instance;
             // The boss director is extended too, even though Ambient excludes it.
-            bool boss = p && __instance == p.bossDirector;
+            bool boss = teleporter && __instance == teleporter.bossDirector;
 
             if (!boss && !Ambient(__instance))
             {
@@ -212,7 +212,7 @@ static class MonsterDirectorManager
                 DifficultyManager.True && Ambient(__instance))
             {
                 // Clear the current card so the next spawn picks a new one.
-                HarmonyLib.AccessTools.Field(typeof(CombatDirector), "currentMonsterCard")
+                AccessTools.Field(typeof(CombatDirector), "currentMonsterCard")
                     .SetValue(__instance, null);
             }
         }

@@ -31,7 +31,7 @@ internal SettingsSnapshot(bool capture){
 xp=NoLimitsPlugin.Settings.PlayerXpRequirementMultiplier.Value;enemy=NoLimitsPlugin.Settings.EnemyLevelScalingMultiplier.Value;
 playerCap=NoLimitsPlugin.Settings.RemovePlayerLevelCap.Value;enemyCap=NoLimitsPlugin.Settings.RemoveEnemyLevelCap.Value;
 modules=NoLimitsPlugin.Settings.Modules;
-if(TeamManager.instance)for(int a=0;a<experience.Length;a++)experience[a]=TeamManager.instance.GetTeamExperience((TeamIndex)(sbyte)a);}
+if(TeamManager.instance)for(int a=0;a<experience.Length;a++)experience[a]=TeamManager.instance.GetTeamExperience((TeamIndex)a);}
 /// <summary>
 /// Field order here must match Deserialize exactly. Modules travels as a single byte, so only flag
 /// bits up to 128 survive; the highest bit used now is 64.
@@ -53,7 +53,7 @@ Xp=xp;Enemy=enemy;RemovePlayerCap=playerCap;RemoveEnemyCap=enemyCap;Received=tru
 // SetTeamExperience is reached through reflection rather than a direct call. Team experience is
 // copied from the host only while a No Limits difficulty is running.
 if(DifficultyManager.Active&&TeamManager.instance)for(int a=0;a<experience.Length;a++)AccessTools.Method(typeof(TeamManager),"SetTeamExperience")
-.Invoke(TeamManager.instance,new object[]{(TeamIndex)(sbyte)a,experience[a]});
+.Invoke(TeamManager.instance,new object[]{(TeamIndex)a,experience[a]});
 // Stats are marked dirty only when a setting actually changed. Snapshots arrive every second, and
 // a full recalculation each time would be wasted work.
 if(changed)foreach(CharacterBody body in CharacterBody.readOnlyInstancesList)if(body)body.MarkAllStatsDirty();
@@ -75,10 +75,10 @@ internal ConfigEntry<bool> EnableItemRules,EnableChestLoot,EnableChestSpawns,Ena
 /// Each toggle maps to its own bit of Module. The values must stay powers of two that fit in a
 /// byte, because the snapshot sends Modules as one byte.
 /// </summary>
-internal Module Modules=>(Module)(
-(EnableItemRules.Value?1:0)|(EnableChestLoot.Value?2:0)|(EnableChestSpawns.Value?4:0)
-|(EnableRewards.Value?8:0)|(EnableLevels.Value?16:0)|(EnableDirector.Value?32:0)
-|(EnableTeleporterBosses.Value?64:0));
+internal Module Modules=>
+(EnableItemRules.Value?Module.Items:0)|(EnableChestLoot.Value?Module.Loot:0)|(EnableChestSpawns.Value?Module.Chests:0)
+|(EnableRewards.Value?Module.Rewards:0)|(EnableLevels.Value?Module.Levels:0)|(EnableDirector.Value?Module.Director:0)
+|(EnableTeleporterBosses.Value?Module.Bosses:0);
 internal NoLimitsConfig(ConfigFile c){
 EnableItemRules=c.Bind("Modules","EnableItemRules",true,"Enable linear stacking and proc overflow on No Limits difficulties.");
 EnableChestLoot=c.Bind("Modules","EnableChestLoot",true,"Enable independent multi-drop chest loot.");
@@ -194,7 +194,7 @@ pickupOfQuality=catalog.GetMethod("GetPickupIndexOfQuality",BindingFlags.Public|
 if(itemOfQuality==null){NoLimitsPlugin.Log.LogError("Quality item mapping API changed: "+Version);Ready=true;yield break;}
 // An entry is recorded only when the lookup returns a real item that differs from its input. Items
 // with no such counterpart are left out of the map.
-for(int i=0;i<ItemCatalog.itemCount;i++){var baseItem=(ItemIndex)i;var blue=(ItemIndex)(int)itemOfQuality.Invoke(null,new object[]{baseItem,Enum.ToObject(qualityTier,-1)});if(blue!=ItemIndex.None&&blue!=baseItem)BaseItems[baseItem]=blue;}
+for(int i=0;i<ItemCatalog.itemCount;i++){var item=(ItemIndex)i;var baseItem=(ItemIndex)itemOfQuality.Invoke(null,new object[]{item,Enum.ToObject(qualityTier,-1)});if(baseItem!=ItemIndex.None&&baseItem!=item)BaseItems[item]=baseItem;}
 var spawnCards=assembly.GetType("ItemQualities.ItemQualitiesContent+SpawnCards");
 if(spawnCards!=null)foreach(string name in new[]{"QualityChest1","QualityChest2"}){
 var field=spawnCards.GetField(name,BindingFlags.Public|BindingFlags.Static);

@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace NoLimits {
     internal static class RewardManager {
-        [System.ThreadStaticAttribute]
-        static RewardManager.RewardScope current;
+        [System.ThreadStatic]
+        static RewardScope current;
         internal sealed class RewardScope { internal uint Gold; internal ulong Xp; internal RewardScope Previous; internal bool GoldUsed; internal bool XpUsed; }
         /// <summary>
         /// Only the first call in a scope gets the random amount. Any later call, or a call with no
